@@ -1,0 +1,7 @@
+namespace BrinoRex.DeployCenter.Storage;
+
+public enum DeployCenterStorageProvider
+{
+    Sqlite = 0,
+    PostgreSql = 1,
+}
