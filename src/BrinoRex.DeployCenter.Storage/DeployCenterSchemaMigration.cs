@@ -146,6 +146,13 @@ internal static class DeployCenterSchemaMigration
             ON "runner_provisioning_topology_intents" ("CreatedAt");
         """;
 
+    /// <summary>Applies the EF migrations, then the additions of <see cref="ApplyAsync"/>.</summary>
+    public static async Task EnsureMigratedAsync(this DeployCenterDbContext db, CancellationToken ct = default)
+    {
+        await db.Database.MigrateAsync(ct);
+        await ApplyAsync(db, ct);
+    }
+
     public static async Task ApplyAsync(DeployCenterDbContext db, CancellationToken ct = default)
     {
         if (db.Database.IsNpgsql())
