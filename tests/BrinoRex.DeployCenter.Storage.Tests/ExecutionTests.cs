@@ -150,7 +150,7 @@ public sealed class ExecutionTests : IClassFixture<StorageDatabase<ExecutionTest
         Assert.True(await jobs.TryReleaseExpiredLeaseAsync(build.Id, runner, true, 2, "lost", later));
         var requeued = (await jobs.GetByIdAsync(build.Id))!;
         Assert.Equal((JobExecutionStatus.Pending, 2, "lost"), (requeued.Status, requeued.Attempt, requeued.Error));
-        Assert.Null(requeued.RunnerId ?? (object?)requeued.RunnerName ?? requeued.LeaseUntil ?? requeued.StartedAt);
+        Assert.All(new object?[] { requeued.RunnerId, requeued.RunnerName, requeued.LeaseUntil, requeued.StartedAt }, Assert.Null);
 
         Assert.True(await jobs.TryClaimAsync(test.Id, runner, "runner-1", Now.AddMinutes(1)));
         Assert.True(await jobs.TryReleaseExpiredLeaseAsync(test.Id, null, false, 1, "gone", later));

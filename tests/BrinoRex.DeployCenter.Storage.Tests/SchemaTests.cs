@@ -70,6 +70,11 @@ public sealed class SchemaTests : IClassFixture<StorageDatabase<SchemaTests>>
         Assert.Equal(
             new Npgsql.NpgsqlConnectionStringBuilder(StorageDatabase<SchemaTests>.ServerConnectionString).Database,
             db.Database.GetDbConnection().Database);
-        Assert.True(await db.Projects.CountAsync() >= 0);
+        var project = new Project { Id = Guid.NewGuid(), Key = "design-time" };
+        db.Projects.Add(project);
+        await db.SaveChangesAsync();
+        Assert.Equal("design-time", (await db.Projects.AsNoTracking().SingleAsync(x => x.Id == project.Id)).Key);
+        db.Projects.Remove(project);
+        await db.SaveChangesAsync();
     }
 }
