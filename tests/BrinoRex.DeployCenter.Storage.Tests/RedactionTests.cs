@@ -18,12 +18,14 @@ public sealed class RedactionTests : IClassFixture<StorageDatabase<RedactionTest
         await secrets.UpsertAsync(new EnvironmentSecret { ProjectEnvironmentId = environmentId, Name = "DB", CipherText = "enc:s3cr3t-value" });
         await secrets.UpsertAsync(new EnvironmentSecret { ProjectEnvironmentId = environmentId, Name = "BROKEN", CipherText = "not decryptable" });
         await secrets.UpsertAsync(new EnvironmentSecret { ProjectEnvironmentId = environmentId, Name = "SHORT", CipherText = "enc:ab" });
+        var steps = _database.Get<IDeploymentStepExecutionRepository>();
+        var jobs = _database.Get<IDeploymentJobExecutionRepository>();
         var step = new DeploymentStepExecution { Id = Guid.NewGuid(), Log = "connecting with s3cr3t-value\npassword=hunter2 api_key: abc123 tab" };
         var clean = new DeploymentStepExecution { Id = Guid.NewGuid(), Log = "all good" };
-        await _database.Get<IDeploymentStepExecutionRepository>().AddAsync(step);
-        await _database.Get<IDeploymentStepExecutionRepository>().AddAsync(clean);
+        await steps.AddAsync(step);
+        await steps.AddAsync(clean);
         var job = new DeploymentJobExecution { Id = Guid.NewGuid(), JobKey = "deploy", Error = "failed: token=s3cr3t-value" };
-        await _database.Get<IDeploymentJobExecutionRepository>().AddRangeAsync(new[] { job });
+        await jobs.AddRangeAsync(new[] { job });
         var channels = _database.Get<INotificationChannelRepository>();
         var webhook = new NotificationChannel { Id = Guid.NewGuid(), Name = "hook", IsEnabled = true, ConfigJson = "{\"url\":\"http://localhost/hook\",\"headers\":{\"Authorization\":\"Bearer x\"}}" };
         var plain = new NotificationChannel { Id = Guid.NewGuid(), Name = "plain", IsEnabled = true, ConfigJson = "{\"url\":\"http://localhost/plain\"}" };
@@ -34,8 +36,8 @@ public sealed class RedactionTests : IClassFixture<StorageDatabase<RedactionTest
         Assert.Equal(new DeployCenterPersistentTextRedactionResult(1, 1, 1), await redactor.RedactAsync());
 
         Assert.Equal("connecting with ***\npassword=*** api_key: *** tab",
-            (await _database.Get<IDeploymentStepExecutionRepository>().GetByIdAsync(step.Id))?.Log);
-        Assert.Equal("failed: token=***", (await _database.Get<IDeploymentJobExecutionRepository>().GetByIdAsync(job.Id))?.Error);
+            (await steps.GetByIdAsync(step.Id))?.Log);
+        Assert.Equal("failed: token=***", (await jobs.GetByIdAsync(job.Id))?.Error);
         var sanitized = await channels.GetByIdAsync(webhook.Id);
         Assert.Equal(("{\"url\":\"http://localhost/hook\"}", false), (sanitized?.ConfigJson, sanitized?.IsEnabled));
         Assert.True((await channels.GetByIdAsync(plain.Id))?.IsEnabled);

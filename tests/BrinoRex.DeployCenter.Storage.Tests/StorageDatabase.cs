@@ -20,18 +20,12 @@ public sealed class StorageDatabase<TTests> : IAsyncLifetime
         Environment.GetEnvironmentVariable("BRINOREX_POSTGRES_CONNECTION_STRING")
         ?? throw new InvalidOperationException("BRINOREX_POSTGRES_CONNECTION_STRING must name a PostgreSQL server (see README).");
 
-    public static string ForDatabase(string suffix)
+    private static string ForDatabase(string suffix)
     {
         var builder = new NpgsqlConnectionStringBuilder(ServerConnectionString);
         builder.Database = $"{builder.Database}_{suffix}".ToLowerInvariant();
         return builder.ConnectionString;
     }
-
-    public static ServiceProvider Build(string connectionString) => new ServiceCollection()
-        .AddLogging()
-        .AddSingleton<ISecretCipher, TestCipher>()
-        .AddBrinoRexDeployCenterStorage(options => options.ConnectionString = connectionString)
-        .BuildServiceProvider();
 
     public T Get<T>() where T : notnull => Services.GetRequiredService<T>();
 
@@ -40,7 +34,11 @@ public sealed class StorageDatabase<TTests> : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        Services = Build(ConnectionString);
+        Services = new ServiceCollection()
+            .AddLogging()
+            .AddSingleton<ISecretCipher, TestCipher>()
+            .AddBrinoRexDeployCenterStorage(options => options.ConnectionString = ConnectionString)
+            .BuildServiceProvider();
         await using (var db = await ContextAsync())
             await db.Database.EnsureDeletedAsync();
         await Services.EnsureDeployCenterStorageAsync();
