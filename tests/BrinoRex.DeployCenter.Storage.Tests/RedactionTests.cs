@@ -10,7 +10,7 @@ public sealed class RedactionTests : IClassFixture<StorageDatabase<RedactionTest
 
     public RedactionTests(StorageDatabase<RedactionTests> database) => _database = database;
 
-    [Fact]
+    [Fact(Timeout = 30000)]
     public async Task Historical_text_loses_secret_values_sensitive_assignments_and_channel_headers_once()
     {
         var environmentId = Guid.NewGuid();
@@ -20,7 +20,8 @@ public sealed class RedactionTests : IClassFixture<StorageDatabase<RedactionTest
         await secrets.UpsertAsync(new EnvironmentSecret { ProjectEnvironmentId = environmentId, Name = "SHORT", CipherText = "enc:ab" });
         var steps = _database.Get<IDeploymentStepExecutionRepository>();
         var jobs = _database.Get<IDeploymentJobExecutionRepository>();
-        var step = new DeploymentStepExecution { Id = Guid.NewGuid(), Log = "connecting with s3cr3t-value\npassword=hunter2 api_key: abc123 tab" };
+        var blob = new string('x', 100_000);
+        var step = new DeploymentStepExecution { Id = Guid.NewGuid(), Log = "connecting with s3cr3t-value\npassword=hunter2 api_key: abc123 tab\npassword: \"my secret phrase\" next " + blob };
         var clean = new DeploymentStepExecution { Id = Guid.NewGuid(), Log = "all good" };
         await steps.AddAsync(step);
         await steps.AddAsync(clean);
@@ -35,7 +36,7 @@ public sealed class RedactionTests : IClassFixture<StorageDatabase<RedactionTest
 
         Assert.Equal(new DeployCenterPersistentTextRedactionResult(1, 1, 1), await redactor.RedactAsync());
 
-        Assert.Equal("connecting with ***\npassword=*** api_key: *** tab",
+        Assert.Equal("connecting with ***\npassword=*** api_key: *** tab\npassword: \"***\" next " + blob,
             (await steps.GetByIdAsync(step.Id))?.Log);
         Assert.Equal("failed: token=***", (await jobs.GetByIdAsync(job.Id))?.Error);
         var sanitized = await channels.GetByIdAsync(webhook.Id);
