@@ -168,7 +168,7 @@ internal static class DeployCenterSchemaMigration
                 ALTER TABLE IF EXISTS "store_apps"
                     ADD COLUMN IF NOT EXISTS "TestChannel" text NULL;
                 ALTER TABLE IF EXISTS "store_apps"
-                    ADD COLUMN IF NOT EXISTS "DiscoveredTestChannelsJson" text NOT NULL DEFAULT '[]';
+                    ADD COLUMN IF NOT EXISTS "discovered_test_channels_json" text NOT NULL DEFAULT '[]';
                 """, ct);
             return;
         }

@@ -38,6 +38,9 @@ public sealed class SchemaTests : IClassFixture<StorageDatabase<SchemaTests>>
     [Fact]
     public async Task Ensure_creates_the_schema_and_a_second_run_on_it_passes()
     {
+        // The second run also upgrades a store_apps table from before the test-channel column.
+        await using (var old = await _database.ContextAsync())
+            await old.Database.ExecuteSqlRawAsync("ALTER TABLE store_apps DROP COLUMN discovered_test_channels_json");
         await _database.Services.EnsureDeployCenterStorageAsync();
 
         await using var db = await _database.ContextAsync();
@@ -58,6 +61,10 @@ public sealed class SchemaTests : IClassFixture<StorageDatabase<SchemaTests>>
         var project = new Project { Id = Guid.NewGuid(), Key = "schema" };
         await projects.AddAsync(project);
         Assert.Equal("schema", (await projects.GetByIdAsync(project.Id))?.Key);
+        var apps = _database.Get<IStoreAppRepository>();
+        var app = new StoreApp { Id = Guid.NewGuid(), ExternalAppId = "upgraded", DiscoveredTestChannels = { new("beta", "Beta") } };
+        await apps.AddAsync(app);
+        Assert.Equal(app.DiscoveredTestChannels, (await apps.GetByIdAsync(app.Id))?.DiscoveredTestChannels);
     }
 
     [Fact]
