@@ -49,27 +49,27 @@ public sealed class DeployCenterDbContext : DbContext
     public DbSet<StoreRelease> StoreReleases => Set<StoreRelease>();
     public DbSet<StoreJob> StoreJobs => Set<StoreJob>();
 
-    // Miljö-secrets (3.1)
+    // Miljö-secrets
     public DbSet<EnvironmentSecret> EnvironmentSecrets => Set<EnvironmentSecret>();
 
-    // Triggers (3.2)
+    // Triggers
     public DbSet<PipelineTrigger> PipelineTriggers => Set<PipelineTrigger>();
 
-    // Notifikationskanaler (3.3)
+    // Notifikationskanaler
     public DbSet<NotificationChannel> NotificationChannels => Set<NotificationChannel>();
 
-    // Jobs (4.1)
+    // Jobs
     public DbSet<PipelineJob> PipelineJobs => Set<PipelineJob>();
     public DbSet<DeploymentJobExecution> DeploymentJobExecutions => Set<DeploymentJobExecution>();
 
-    // Runner (4.2)
+    // Runner
     public DbSet<Runner> Runners => Set<Runner>();
     public DbSet<RunnerRegistrationToken> RunnerRegistrationTokens => Set<RunnerRegistrationToken>();
 
-    // Releasetillstånd per pipeline (5.5)
+    // Releasetillstånd per pipeline
     public DbSet<DeploymentReleaseState> DeploymentReleaseStates => Set<DeploymentReleaseState>();
 
-    // Tenant runner provisioning topology intents (Phase 1 + Phase 2 XL.2.3)
+    // Tenant runner provisioning topology intents
     public DbSet<RunnerProvisioningTopologyIntent> RunnerProvisioningTopologyIntents => Set<RunnerProvisioningTopologyIntent>();
 
     protected override void OnModelCreating(ModelBuilder modelBuilder)
@@ -88,7 +88,7 @@ public sealed class DeployCenterDbContext : DbContext
             v => v == null ? 0 : v.Aggregate(0, (h, g) => HashCode.Combine(h, g.GetHashCode())),
             v => v.ToList());
 
-        // Fas 2: List<StoreTestChannelOption> mappas som JSON-kolumn för de
+        // List<StoreTestChannelOption> mappas som JSON-kolumn för de
         // testkanaler som upptäckts i butiken.
         var storeChannelListConverter = new ValueConverter<List<StoreTestChannelOption>, string>(
             channels => JsonSerializer.Serialize(channels, (JsonSerializerOptions?)null),
@@ -257,7 +257,7 @@ public sealed class DeployCenterDbContext : DbContext
             entity.HasIndex(a => a.StoreAccountId);
             entity.HasIndex(a => a.ExternalAppId);
 
-            // Fas 2: upptäckta testkanaler lagras som JSON.
+            // Upptäckta testkanaler lagras som JSON.
             entity.Property(a => a.DiscoveredTestChannels)
                 .HasColumnName("discovered_test_channels_json")
                 .HasConversion(storeChannelListConverter)
