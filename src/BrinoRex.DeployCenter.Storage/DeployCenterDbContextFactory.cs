@@ -8,9 +8,9 @@ public sealed class DeployCenterDbContextFactory : IDesignTimeDbContextFactory<D
 {
     public DeployCenterDbContext CreateDbContext(string[] args)
     {
-        var connection = Environment.GetEnvironmentVariable("BRINOREX_POSTGRES_CONNECTION_STRING")
-                         ?? "Host=127.0.0.1;Port=55432;Database=brinorex_admin;Username=brinorex;Password=<password>";
-        var options = BrinoRexPostgresDbContext.UseBrinoRexPostgres(new DbContextOptionsBuilder<DeployCenterDbContext>(), connection, "brinorex-deploy-center-migrations", "deploy_center").Options;
+        var connectionString = Environment.GetEnvironmentVariable("BRINOREX_POSTGRES_CONNECTION_STRING")
+                               ?? "Host=127.0.0.1;Port=55432;Database=brinorex_admin;Username=brinorex;Password=<password>";
+        var options = BrinoRexPostgresDbContext.UseBrinoRexPostgres(new DbContextOptionsBuilder<DeployCenterDbContext>(), connectionString, "brinorex-deploy-center-migrations", DeployCenterDbContext.Schema).Options;
         return new DeployCenterDbContext(options);
     }
 }

@@ -24,7 +24,7 @@ public static class DeployCenterStorageServiceCollectionExtensions
         ArgumentException.ThrowIfNullOrWhiteSpace(options.ConnectionString);
         services.AddSingleton(options);
         services.AddDbContextFactory<DeployCenterDbContext>(builder =>
-            BrinoRexPostgresDbContext.UseBrinoRexPostgres(builder, options.ConnectionString, "brinorex-deploy-center", "deploy_center"), ServiceLifetime.Singleton);
+            BrinoRexPostgresDbContext.UseBrinoRexPostgres(builder, options.ConnectionString, "brinorex-deploy-center", DeployCenterDbContext.Schema), ServiceLifetime.Singleton);
         services.TryAddSingleton<IProjectRepository, ProjectRepository>();
         services.TryAddSingleton<IProjectEnvironmentRepository, ProjectEnvironmentRepository>();
         services.TryAddSingleton<IPipelineRepository, PipelineRepository>();
