@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using Microsoft.EntityFrameworkCore.Query;
 using BrinoRex.DeployCenter.Application;
 using BrinoRex.DeployCenter.Domain;
 
