@@ -177,7 +177,7 @@ internal static class DeployCenterSchemaMigration
 
         await db.Database.ExecuteSqlRawAsync(SqliteScript, ct);
 
-        // 纯新增列迁移放在全新 CREATE TABLE 脚本之后，因为脚本本身已含部分旧版无的列，直接再加会收获「duplicate column」。
+        // 纯新增列迁移放在全新 CREATE TABLE 脚本之后，因为脚本本身已含部分旧版无的列，直接再加会报「duplicate column」。
         foreach (var (table, column, definition) in SqliteColumnAdds)
         {
             if (await TableExistsAsync(db, table, ct) && !await ColumnExistsAsync(db, table, column, ct))
@@ -279,7 +279,7 @@ internal static class DeployCenterSchemaMigration
         ("runner_registration_tokens", "ReplaceExistingRunner", "INTEGER NOT NULL DEFAULT 0"),
         ("runner_registration_tokens", "CapabilityProfileJson", "TEXT NULL"),
         ("runners", "PerformanceJson", "TEXT NULL"),
-        // 触发器计划筛选与运行结果证据；表本身已由 embedded SQL 创建，缺列升级下需并存 supplement。
+        // 触发器计划筛选与运行结果证据；表本身已由 embedded SQL 创建，旧库缺列时在此补上。
         ("pipeline_triggers", "RefPattern", "TEXT NULL"),
         ("pipeline_triggers", "EventFilter", "TEXT NULL"),
         ("deployment_executions", "TriggerKind", "TEXT NULL"),
