@@ -60,12 +60,13 @@ public sealed class StepTemplateRepository : IStepTemplateRepository
             .FirstOrDefaultAsync(ct);
     }
 
-    /// <summary>Атомарно назначает версию <c>max+1</c> и вставляет. Транзакцию открывает <c>BeginTransactionAsync</c>,
-    /// не оборачивая в <c>CreateExecutionStrategy()</c>.</summary>
+    /// <summary>Атомарно назначает версию <c>max+1</c> и вставляет: строка шаблона блокируется <c>FOR UPDATE</c> до коммита.
+    /// Транзакцию открывает <c>BeginTransactionAsync</c>, не оборачивая в <c>CreateExecutionStrategy()</c>.</summary>
     public async Task<StepTemplateVersion> AddVersionAsync(Guid templateId, StepTemplateVersion versionDraft, CancellationToken ct = default)
     {
         await using var db = await _factory.CreateDbContextAsync(ct);
         await using var tx = await db.Database.BeginTransactionAsync(ct);
+        await db.Database.ExecuteSqlInterpolatedAsync($"SELECT 1 FROM step_templates WHERE id = {templateId} FOR UPDATE", ct);
         var next = (await db.StepTemplateVersions.AsNoTracking()
                         .Where(x => x.TemplateId == templateId)
                         .OrderByDescending(x => x.Version)
